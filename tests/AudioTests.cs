@@ -40,7 +40,9 @@ namespace PriroFen {
       using var listening = Device(app.Urls.First(), "d2");
       var publisher = new RtcAudio(speaking, "s2", In(30), true, true);
       var listener = new RtcAudio(listening, "s2", In(30), false);
-      listener.Start(); publisher.Start();
+      // A device of another session hears nothing of s2.
+      var outsider = new RtcAudio(listening, "s9", In(30), false, true);
+      listener.Start(); publisher.Start(); outsider.Start();
       await Until(() => listener.ReceivedPackets > 10, 20);
       Assert.True(listener.Receiving);
       // No speaker opens here, so the packets are counted and RtcAudio tells why it stays silent.
@@ -48,7 +50,8 @@ namespace PriroFen {
       publisher.Dispose();
       await Until(() => !listener.Receiving, 10);
       Assert.False(listener.Receiving);
-      listener.Dispose();
+      Assert.Equal(0, outsider.ReceivedPackets);
+      listener.Dispose(); outsider.Dispose();
     }
 
     [Fact]
