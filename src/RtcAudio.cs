@@ -116,15 +116,15 @@ namespace PriroFen {
             var current = peer;
             await current.setLocalDescription(current.createOffer(null));
             await Gather(current);
-            string answer = current.localDescription.sdp.ToString();
+            string offer = current.localDescription.sdp.ToString();
             // The mid comes from the first "a=mid:" line of the local SDP; if there is none, First
             // throws, and the attempt fails and is retried after the pause.
-            string mid = answer.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).First(line => line.StartsWith("a=mid:")).Substring(6);
-            var published = await client.PostJson(Path("out", "publish"), new { sdp = answer, mid });
+            string mid = offer.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).First(line => line.StartsWith("a=mid:")).Substring(6);
+            var published = await client.PostJson(Path("out", "publish"), new { sdp = offer, mid });
             id = (string)published["id"];
             if (!Active) return;
-            var offer = (Dictionary<string, object?>)published["sessionDescription"];
-            if (current.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = (string)offer["sdp"]! }) != SetDescriptionResultEnum.OK) throw new Exception("無法傳送學生語音格式");
+            var answer = (Dictionary<string, object?>)published["sessionDescription"];
+            if (current.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = (string)answer["sdp"]! }) != SetDescriptionResultEnum.OK) throw new Exception("無法傳送學生語音格式");
             // Waits at most 150 × 100 ms = 15 s for the link to connect.
             for (int wait = 0; wait < 150 && Active && current.connectionState != RTCPeerConnectionState.connected; wait++) await Task.Delay(100, cancel.Token);
             if (!Active) return;
