@@ -77,8 +77,7 @@ namespace PriroFen {
           }
           if (published && peer == null) {
             peer = Peer(MediaStreamStatusEnum.RecvOnly);
-            var current = peer;
-            current.OnRtpPacketReceived += (endpoint, type, packet) => {
+            peer.OnRtpPacketReceived += (endpoint, type, packet) => {
               if (!Active || type != SDPMediaTypesEnum.audio || packet.Header.PayloadType != (int)SDPWellKnownMediaFormatsEnum.PCMU) return;
               try {
                 var linear = new byte[packet.Payload.Length * 2];
@@ -95,10 +94,10 @@ namespace PriroFen {
             id = (string)subscribed["id"];
             if (!Active) return;
             var offer = (Dictionary<string, object?>)subscribed["sessionDescription"];
-            if (current.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = (string)offer["sdp"]! }) != SetDescriptionResultEnum.OK) throw new Exception("無法接收老師語音格式");
-            await current.setLocalDescription(current.createAnswer(null));
-            await Gather(current);
-            await client.PostJson(Path("in", "answer"), new { id, sdp = current.localDescription.sdp.ToString() });
+            if (peer.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = (string)offer["sdp"]! }) != SetDescriptionResultEnum.OK) throw new Exception("無法接收老師語音格式");
+            await peer.setLocalDescription(peer.createAnswer(null));
+            await Gather(peer);
+            await client.PostJson(Path("in", "answer"), new { id, sdp = peer.localDescription.sdp.ToString() });
             // generation is set only after the answer is posted, so a failure before this leaves
             // it empty and the next poll starts over.
             generation = next;
@@ -113,10 +112,9 @@ namespace PriroFen {
         try {
           try {
             peer = Peer(MediaStreamStatusEnum.SendOnly);
-            var current = peer;
-            await current.setLocalDescription(current.createOffer(null));
-            await Gather(current);
-            string offer = current.localDescription.sdp.ToString();
+            await peer.setLocalDescription(peer.createOffer(null));
+            await Gather(peer);
+            string offer = peer.localDescription.sdp.ToString();
             // The mid comes from the first "a=mid:" line of the local SDP; if there is none, First
             // throws, and the attempt fails and is retried after the pause.
             string mid = offer.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).First(line => line.StartsWith("a=mid:")).Substring(6);
@@ -124,11 +122,11 @@ namespace PriroFen {
             id = (string)published["id"];
             if (!Active) return;
             var answer = (Dictionary<string, object?>)published["sessionDescription"];
-            if (current.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = (string)answer["sdp"]! }) != SetDescriptionResultEnum.OK) throw new Exception("無法傳送學生語音格式");
+            if (peer.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = (string)answer["sdp"]! }) != SetDescriptionResultEnum.OK) throw new Exception("無法傳送學生語音格式");
             // Waits at most 150 × 100 ms = 15 s for the link to connect.
-            for (int wait = 0; wait < 150 && Active && current.connectionState != RTCPeerConnectionState.connected; wait++) await Task.Delay(100, cancel.Token);
+            for (int wait = 0; wait < 150 && Active && peer.connectionState != RTCPeerConnectionState.connected; wait++) await Task.Delay(100, cancel.Token);
             if (!Active) return;
-            if (current.connectionState != RTCPeerConnectionState.connected) throw new Exception("語音連線逾時");
+            if (peer.connectionState != RTCPeerConnectionState.connected) throw new Exception("語音連線逾時");
             await client.PostJson(Path("out", "ready"), new { id });
             if (!Active) return;
             if (!synthetic) {
@@ -143,7 +141,7 @@ namespace PriroFen {
                     // A 20 ms buffer at 8 kHz 16-bit mono is 320 bytes, giving 160 μ-law bytes.
                     var payload = new byte[args.BytesRecorded / 2];
                     for (int i = 0; i < payload.Length; i++) payload[i] = MuLawEncoder.LinearToMuLawSample((short)(args.Buffer[i * 2] | (args.Buffer[i * 2 + 1] << 8)));
-                    current.SendAudio((uint)payload.Length, payload);
+                    peer.SendAudio((uint)payload.Length, payload);
                     SentPackets++;
                   } catch (Exception exception) { LastError = exception.Message; }
                 };
@@ -154,13 +152,13 @@ namespace PriroFen {
                 microphone.StartRecording();
               }
             } else Sending = true;
-            for (int n = 0; Active && Sending && current.connectionState == RTCPeerConnectionState.connected; n++) {
+            for (int n = 0; Active && Sending && peer.connectionState == RTCPeerConnectionState.connected; n++) {
               if (synthetic) {
                 byte[] payload = new byte[160];
                 // The sample index n*160+x keeps the 440 Hz tone's phase continuous across 20 ms
                 // packets; the amplitude is 1500.
                 for (int x = 0; x < payload.Length; x++) payload[x] = MuLawEncoder.LinearToMuLawSample((short)(Math.Sin(((n * 160 + x) * 2 * Math.PI * 440) / 8000) * 1500));
-                current.SendAudio(160, payload); SentPackets++;
+                peer.SendAudio(160, payload); SentPackets++;
               }
               await Task.Delay(20, cancel.Token);
             }
